@@ -13,8 +13,7 @@ internal sealed class ServiceController : IDisposable
 
     public ServiceController(string name) => _name = name;
 
-    private string Definition => Path.Combine(
-        Environment.GetEnvironmentVariable("WINDOWS_STUB_ROOT") ?? "/var/lib/windows-stub", "services", _name);
+    private string Definition => Path.Combine(WindowsStub.Root, "services", _name);
 
     public ServiceControllerStatus Status
     {
