@@ -83,14 +83,14 @@ public static class Program {
         // below still has a live source.
         using var token = cts; // dispose the source once the message loop ends
         Application.ApplicationExit += (_, _) => token.Cancel();
-        _ = Task.Run(() => ListenAsync(warningUi, sink, token.Token));
+        _ = ListenAsync(warningUi, sink, token.Token);
         Application.Run();
     }
 
     static async Task ListenAsync(WarningUi ui, IWarningSink sink, CancellationToken ct) {
         while (!ct.IsCancellationRequested) {
             try {
-                await using var pipe = new NamedPipeClientStream(
+                using var pipe = new NamedPipeClientStream(
                     ".", NoticePipeName, PipeDirection.In, PipeOptions.Asynchronous);
                 await pipe.ConnectAsync(ct);
                 using var reader = new StreamReader(pipe);
