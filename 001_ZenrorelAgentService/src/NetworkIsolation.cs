@@ -48,7 +48,7 @@ public sealed class NetworkIsolation : IUs2CommandPort
     {
         _filter = filter;
         _persistence = persistence;
-        if (persistence.Load()) Isolate();
+        if (persistence.Load()) TryIsolate();
     }
 
     public bool IsIsolated { get; private set; }
@@ -73,16 +73,20 @@ public sealed class NetworkIsolation : IUs2CommandPort
         }
     }
 
-    public IsolationOutcome RequestIsolation(IsolationRequest request)
+    public IsolationOutcome RequestIsolation(IsolationRequest request) =>
+        TryIsolate() ? IsolationOutcome.Isolated : IsolationOutcome.Failed;
+
+    /// <summary>A filter that fails (netsh, or the gateway's name not resolving) leaves the device as it was.</summary>
+    private bool TryIsolate()
     {
         try
         {
             Isolate();
-            return IsolationOutcome.Isolated;
+            return true;
         }
         catch (Exception)
         {
-            return IsolationOutcome.Failed;
+            return false;
         }
     }
 }

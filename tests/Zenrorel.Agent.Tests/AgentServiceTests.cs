@@ -171,6 +171,7 @@ public class NetworkIsolationTests
     public void APersistedIsolationIsAppliedAgainAtStartAndReleased()
     {
         new NetworkIsolation(new RecordingFilter(), new FileIsolationStatePersistence(_state)).Isolate();
+        Assert.False(new NetworkIsolation(new RecordingFilter { Fails = true }, new FileIsolationStatePersistence(_state)).IsIsolated);
 
         var filter = new RecordingFilter();
         var restarted = new NetworkIsolation(filter, new FileIsolationStatePersistence(_state));
