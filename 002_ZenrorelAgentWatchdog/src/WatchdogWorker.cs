@@ -26,15 +26,16 @@ public sealed class WatchdogWorker : BackgroundService
         {
             using var service = new ServiceController(AgentServiceName);
 
-            // Reading Status throws InvalidOperationException when the agent isn't installed; the
-            // catch below swallows that.
+            // Reading Status throws InvalidOperationException when the agent isn't installed, and
+            // WaitForStatus a TimeoutException when it isn't Running within 30 seconds; the catch
+            // below swallows both, so the watchdog keeps checking.
             if (service.Status is ServiceControllerStatus.Stopped or ServiceControllerStatus.StopPending)
             {
                 service.Start();
                 service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
             }
         }
-        catch (InvalidOperationException)
+        catch (Exception e) when (e is InvalidOperationException or System.ServiceProcess.TimeoutException)
         {
         }
     }

@@ -327,8 +327,9 @@ internal sealed class DeviceSetupWindow : Form {
             };
             _status.Text = "Step 2 of 3  ·  Sign in";
             web.Navigate(Origin + "/login");
-        } catch (Exception) when (!IsDisposed) {
-            _status.Text = "The built-in sign-in window is unavailable. Check the Microsoft Edge WebView2 Runtime.";
+        } catch (Exception) {
+            // A failure after the user closed the window needs no message.
+            if (!IsDisposed) _status.Text = "The built-in sign-in window is unavailable. Check the Microsoft Edge WebView2 Runtime.";
         }
     }
 
