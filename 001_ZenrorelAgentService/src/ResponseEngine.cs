@@ -67,9 +67,7 @@ public sealed class ResponseEngine
             return new ResponseDecision(ResponseLevel.Warn, IsolationPendingApproval: false);
         }
 
-        var wantsIsolation = detection.PolicyWantsIsolation;
-
-        if (!wantsIsolation)
+        if (!detection.PolicyWantsIsolation)
         {
             // Policy did not call for isolation: Restrict, never isolate.
             return new ResponseDecision(ResponseLevel.Restrict, IsolationPendingApproval: false);
